@@ -30,7 +30,7 @@ app.MapPost("/requests", (HttpRequest http, RequestDownload body) =>
 });
 
 app.MapPost("/requests/status", (HttpRequest http, List<Guid> ids) =>
-    http.Headers.Authorization != "Bearer " + token ? Results.Unauthorized() : Results.Ok(ids.Select(id => requests.ContainsKey(id)
+    !Authorized(http) ? Results.Unauthorized() : Results.Ok(ids.Select(id => requests.ContainsKey(id)
         ? new RequestStatus(id, 3, "Terminada", null)
         : new RequestStatus(id, 5, "Rechazada", $"No se encontró la solicitud {id}"))));
 
@@ -55,10 +55,12 @@ app.MapPost("/requests/{id}/packages", (HttpRequest http, Guid id, Certificate c
 
 app.Run();
 
+bool Authorized(HttpRequest http) => http.Headers.Authorization == "Bearer " + token;
+
 // Decrypts the e.firma with the unwrapped session key and opens its private key with the password.
 IResult Check(HttpRequest http, Certificate certificate)
 {
-    if (http.Headers.Authorization != "Bearer " + token)
+    if (!Authorized(http))
     {
         return Results.Unauthorized();
     }
