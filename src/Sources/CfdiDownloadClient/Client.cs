@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.Linq;
-using System.Text;
 using IxreNex.SATWS.CfdiDownload.Utilities;
 using IxreNex.SATWS.CfdiDownload.Models;
 
