@@ -16,16 +16,16 @@ namespace IxreNex.SATWS.CfdiDownload
     {
         private MassiveDownloadClient _massiveDownloadClient;
         private IISVDownloadClient _downloadClient;
-        private CfdiDownloadParameter _cfdiParameterDownloadClient;
+        private CfdiDownloadParameter _cfdiDownloadParameter;
         private SecretsManagementClient _secretManageClient;
         private string _token;
         public Client(CfdiDownloadParameter cdfiparameter)
         {
             _token = cdfiparameter.Token;
-            _cfdiParameterDownloadClient = cdfiparameter;
-            _massiveDownloadClient = new MassiveDownloadClient(_cfdiParameterDownloadClient.Url, _cfdiParameterDownloadClient.Token);
-            _secretManageClient = new SecretsManagementClient(_cfdiParameterDownloadClient.UrlCriptoGateway);
-            _downloadClient = new ISVDownloadClient(_cfdiParameterDownloadClient.Url, _cfdiParameterDownloadClient.Token);
+            _cfdiDownloadParameter = cdfiparameter;
+            _massiveDownloadClient = new MassiveDownloadClient(_cfdiDownloadParameter.Url, _cfdiDownloadParameter.Token);
+            _secretManageClient = new SecretsManagementClient(_cfdiDownloadParameter.UrlCriptoGateway);
+            _downloadClient = new ISVDownloadClient(_cfdiDownloadParameter.Url, _cfdiDownloadParameter.Token);
         }
         public Guid SendRequest(CfdiRequestConfig cfdiRequest)
         {
@@ -37,7 +37,7 @@ namespace IxreNex.SATWS.CfdiDownload
                     StartDate = cfdiRequest.StartDate,
                     EndDate = cfdiRequest.EndDate.AddHours(23).AddMinutes(59).AddSeconds(59),
                     InstanceID = null,
-                    RFC = _cfdiParameterDownloadClient.Rfc,
+                    RFC = _cfdiDownloadParameter.Rfc,
                     Type = (RequestTypeEnum)cfdiRequest.TypeRequest
                 };
                 var requestId = _massiveDownloadClient.RequestDownloadAsync(cert, request, null).Result;
@@ -117,12 +117,12 @@ namespace IxreNex.SATWS.CfdiDownload
         {
             var masterKeyResponse = _secretManageClient.GetMasterKeyAsync(MasterKeyType.Cfdi, null).Result;
             var masterKey = KeyConversionMethods.PublicKeyFromBase64(masterKeyResponse.Base64Key);
-            var certicado = Convert.FromBase64String(_cfdiParameterDownloadClient.PathCert);
-            var key = Convert.FromBase64String(_cfdiParameterDownloadClient.PathKey);
-            var password = System.Text.Encoding.UTF8.GetBytes(_cfdiParameterDownloadClient.Password);
+            var certificado = Convert.FromBase64String(_cfdiDownloadParameter.PathCert);
+            var key = Convert.FromBase64String(_cfdiDownloadParameter.PathKey);
+            var password = System.Text.Encoding.UTF8.GetBytes(_cfdiDownloadParameter.Password);
             var cryptoUtils = new CryptoUtils();
             var sessionKey = cryptoUtils.GenerateSessionKey(32);
-            var encryptedCer = cryptoUtils.Encrypt(certicado, sessionKey, SymmetricEncryptionAlgorithm.AES, "plain text");
+            var encryptedCer = cryptoUtils.Encrypt(certificado, sessionKey, SymmetricEncryptionAlgorithm.AES, "plain text");
             var encryptedKey = cryptoUtils.Encrypt(key, sessionKey, SymmetricEncryptionAlgorithm.AES, "plain text");
             var encryptedPassword = cryptoUtils.Encrypt(password, sessionKey, SymmetricEncryptionAlgorithm.AES, "plain text");
             var wrappedKey = cryptoUtils.WrapKey(sessionKey, masterKey, ContpaqiNode.CryptoService.Common.AsymmetricEncryptionAlgorithm.RSA_OAEP_SHA256);
