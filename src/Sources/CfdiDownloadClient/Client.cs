@@ -40,8 +40,7 @@ namespace IxreNex.SATWS.CfdiDownload
                     RFC = _cfdiDownloadParameter.Rfc,
                     Type = (RequestTypeEnum)cfdiRequest.TypeRequest
                 };
-                var requestId = _massiveDownloadClient.RequestDownloadAsync(cert, request, null).Result;
-                return requestId;
+                return _massiveDownloadClient.RequestDownloadAsync(cert, request, null).Result;
             }
             catch (System.Net.WebException ex)
             {
@@ -119,15 +118,14 @@ namespace IxreNex.SATWS.CfdiDownload
             var masterKey = KeyConversionMethods.PublicKeyFromBase64(masterKeyResponse.Base64Key);
             var certificado = Convert.FromBase64String(_cfdiDownloadParameter.PathCert);
             var key = Convert.FromBase64String(_cfdiDownloadParameter.PathKey);
-            var password = System.Text.Encoding.UTF8.GetBytes(_cfdiDownloadParameter.Password);
+            var password = Encoding.UTF8.GetBytes(_cfdiDownloadParameter.Password);
             var cryptoUtils = new CryptoUtils();
             var sessionKey = cryptoUtils.GenerateSessionKey(32);
             var encryptedCer = cryptoUtils.Encrypt(certificado, sessionKey, SymmetricEncryptionAlgorithm.AES, "plain text");
             var encryptedKey = cryptoUtils.Encrypt(key, sessionKey, SymmetricEncryptionAlgorithm.AES, "plain text");
             var encryptedPassword = cryptoUtils.Encrypt(password, sessionKey, SymmetricEncryptionAlgorithm.AES, "plain text");
             var wrappedKey = cryptoUtils.WrapKey(sessionKey, masterKey, ContpaqiNode.CryptoService.Common.AsymmetricEncryptionAlgorithm.RSA_OAEP_SHA256);
-            var cert = new DecryptCertificateRequest(encryptedCer, encryptedKey, encryptedPassword, wrappedKey, ContpaqiNode.CfdiDownload.Client.Schema.AsymmetricEncryptionAlgorithm.RSA_OAEP_SHA256);
-            return cert;
+            return new DecryptCertificateRequest(encryptedCer, encryptedKey, encryptedPassword, wrappedKey, ContpaqiNode.CfdiDownload.Client.Schema.AsymmetricEncryptionAlgorithm.RSA_OAEP_SHA256);
         }
     }
 }

@@ -89,13 +89,13 @@ namespace IxreNex.SATWS.CfdiDownload.Utilities
             var detailStart = message.IndexOf("Detail\":\"");
             if (detailStart < 0)
             {
-                return ExceptionManager.GetErrorMessage(404);
+                return GetErrorMessage(404);
             }
             message = message.Substring(detailStart + "Detail\":\"".Length);
             var detailEnd = message.IndexOf("\"");
             if (detailEnd < 0)
             {
-                return ExceptionManager.GetErrorMessage(404);
+                return GetErrorMessage(404);
             }
             return message.Substring(0, detailEnd);
         }
