@@ -1,5 +1,3 @@
-using ContpaqiNode.CfdiDownload.Client.Schema;
-
 namespace IxreNex.SATWS.CfdiDownload.Models
 {
     public class GetStatusResultDto
